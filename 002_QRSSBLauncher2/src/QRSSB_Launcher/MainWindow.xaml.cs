@@ -61,7 +61,7 @@ namespace QRSSB_Launcher
                     }
                     else
                     {
-                        Process.Start("explorer.exe", "file:///" + path + "QRSSB.html");
+                        Process.Start("explorer.exe", URL);//saved file:// URL
                     }
                    
                 }
