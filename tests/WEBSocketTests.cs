@@ -64,10 +64,12 @@ namespace Tests
             return new DirectoryInfo("/proc/self/fd").GetFiles().Any(fd => fd.LinkTarget == device);
         }
 
-        public async Task<ClientWebSocket> Connect()
+        /// <param name="origin"> the page's site; by default the launcher's web server on port - 1</param>
+        public async Task<ClientWebSocket> Connect(string origin = null)
         {
             var page = new ClientWebSocket();
             page.Options.AddSubProtocol("COM");
+            page.Options.SetRequestHeader("Origin", origin ?? "http://localhost:" + (int.Parse(Port) - 1));
             await page.ConnectAsync(new Uri("ws://127.0.0.1:" + Port), CancellationToken.None);
             return page;
         }
@@ -96,9 +98,12 @@ namespace Tests
         [Fact]
         public async Task PageGetsPortListAndSwitchesDtrAndRts()
         {
+            var buffer = new byte[4096];
+            using var other = await bridge.Connect("http://other.example");//a page of another site is refused
+            Assert.Equal(WebSocketMessageType.Close, (await other.ReceiveAsync(buffer, CancellationToken.None)).MessageType);
+
             using var page = await bridge.Connect();
             Assert.Equal("COM", page.SubProtocol);
-            var buffer = new byte[4096];
             var received = await page.ReceiveAsync(buffer, CancellationToken.None);
             Assert.Equal(string.Join(",", SerialPort.GetPortNames()), Encoding.UTF8.GetString(buffer, 0, received.Count));
 
@@ -107,8 +112,20 @@ namespace Tests
             Assert.False(bridge.PortIsOpen());
             Assert.Null(bridge.LineState());
 
+            File.Move(bridge.Pty, bridge.Pty + "-unplugged");//port missing: opening fails
+            await Send(page, bridge.Pty + ",dtr,on");
+            await Task.Delay(500);
+            File.Move(bridge.Pty + "-unplugged", bridge.Pty);//plugged in again: the next command opens it
             await Send(page, bridge.Pty + ",dtr,on");
             BridgeFixture.WaitFor(() => bridge.LineState() == "DTR=1 RTS=0");
+            Assert.True(bridge.PortIsOpen());
+
+            using (var second = await bridge.Connect())//a second tab comes and goes: the first keeps its port
+            {
+                await second.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            }
+            await Task.Delay(500);
+            Assert.Equal("DTR=1 RTS=0", bridge.LineState());
             Assert.True(bridge.PortIsOpen());
             await Send(page, bridge.Pty + ",rts,on");
             BridgeFixture.WaitFor(() => bridge.LineState() == "DTR=0 RTS=1");

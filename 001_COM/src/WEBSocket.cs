@@ -14,11 +14,13 @@ namespace COM
         private static string strPort = "COM0";
         static System.Timers.Timer tmr = null;
         static string wsPort;
+        static string[] origins;//sites whose pages may use the bridge
 
         public static void start(int id, string port)
         {
             pid = id;
             wsPort = port;
+            origins = new[] { "http://localhost:" + (int.Parse(port) - 1), "null" };//the launcher's web server on port - 1, file:// pages
             var server = new WebSocketServer("ws://127.0.0.1:" + port);
             server.RestartAfterListenError = true;
             server.SupportedSubProtocols = new[] { "COM" };
@@ -27,15 +29,20 @@ namespace COM
             {
                 socket.OnOpen = () => onOpen(socket);
 
-                socket.OnMessage = message => onMessage(message);
+                socket.OnMessage = message => onMessage(socket, message);
 
-                socket.OnClose = () => onClose();
+                socket.OnClose = () => onClose(socket);
             });
         }
 
 
         private static void onOpen(IWebSocketConnection sock)
         {
+            if (!origins.Contains(sock.ConnectionInfo.Origin))//page of another site
+            {
+                sock.Close();
+                return;
+            }
             if (tmr != null)
             {
                 tmr.Stop();
@@ -51,18 +58,18 @@ namespace COM
             }
         }
 
-        private static void onMessage(string message)
+        private static void onMessage(IWebSocketConnection sock, string message)
         {
             char[] delimiterChars = { ',' };
 
             string[] words = message.Split(delimiterChars);
 
-            if (words.Length < 3 || string.IsNullOrEmpty(words[0]))
+            if (sock != connection || words.Length < 3 || string.IsNullOrEmpty(words[0]))
             {
                 return;
             }
 
-            if (serialPort == null || words[0] != strPort)
+            if (serialPort == null || !serialPort.IsOpen || words[0] != strPort)
             {
                 strPort = words[0];
                 if (serialPort != null && serialPort.IsOpen)
@@ -112,8 +119,12 @@ namespace COM
             process.Kill();
         }
 
-        private static void onClose()
+        private static void onClose(IWebSocketConnection sock)
         {
+            if (sock != connection)//not the page that uses the bridge
+            {
+                return;
+            }
             try
             {
                 if (serialPort != null && serialPort.IsOpen)

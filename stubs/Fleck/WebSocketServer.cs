@@ -67,7 +67,7 @@ namespace Fleck
             string subProtocol = requested.Split(',').Select(p => p.Trim()).FirstOrDefault(p => SupportedSubProtocols.Contains(p));
 
             WebSocket socket = (await context.AcceptWebSocketAsync(subProtocol)).WebSocket;
-            var connection = new WebSocketConnection(socket);
+            var connection = new WebSocketConnection(socket, context.Request.Headers["Origin"]);
             config(connection);
             connection.OnOpen();
             try
@@ -79,7 +79,8 @@ namespace Fleck
                     WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                        if (socket.State == WebSocketState.CloseReceived)//not yet closed by Close()
+                            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                         break;
                     }
                     message.Write(buffer, 0, result.Count);
@@ -117,7 +118,20 @@ namespace Fleck
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         Task Send(string message);
+        void Close();
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        /// <summary>The Origin header of the handshake: the site of the page, "null" for a file:// page</summary>
+        string Origin { get; }
+    }
+
+    internal class WebSocketConnectionInfo : IWebSocketConnectionInfo
+    {
+        public string Origin { get; set; }
     }
 
     internal class WebSocketConnection : IWebSocketConnection
@@ -127,15 +141,23 @@ namespace Fleck
         public Action OnOpen { get; set; } = () => { };
         public Action OnClose { get; set; } = () => { };
         public Action<string> OnMessage { get; set; } = message => { };
+        public IWebSocketConnectionInfo ConnectionInfo { get; }
 
-        public WebSocketConnection(WebSocket socket)
+        public WebSocketConnection(WebSocket socket, string origin)
         {
             this.socket = socket;
+            ConnectionInfo = new WebSocketConnectionInfo { Origin = origin };
         }
 
         public Task Send(string message)
         {
             return socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        /// <summary>Sends the close frame; OnClose follows when the page answers or drops</summary>
+        public void Close()
+        {
+            socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         }
     }
 }
