@@ -20,10 +20,11 @@ namespace QRSSB_Launcher
     public partial class MainWindow : Window
     {
         
-        private const string updateZipURL = "http://qrssb-updates.example/qrssb/download/qrssb.zip";
+        private const string updateZipURL = "https://qrssb-updates.example/qrssb/download/qrssb.zip";
         private volatile string path; // Path where the .exe is
         private volatile string Port;
         private volatile string DownloadUrl;
+        private volatile string URL = ""; // QRSSB URL, kept for later clicks on Start
 
 
         /// <summary>
@@ -47,10 +48,15 @@ namespace QRSSB_Launcher
 
         public MainWindow()
         {
-            bool alreadyRunning = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count() > 1;
+            bool alreadyRunning = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count(p => !Environment.GetCommandLineArgs().Contains(p.Id.ToString())) > 1;//the copy that restarted this one as admin is not counted
             if(alreadyRunning)//start Browser with the same URL
             {
                 String[] browserTask=File.ReadAllLines("task.tsk");//read saved task (URL and Browsername)
+                if (browserTask.Length < 2)//Start not clicked yet: no task to reopen
+                {
+                    System.Windows.Application.Current.Shutdown();
+                    return;
+                }
                 string URL = browserTask[1].Trim();
                 string bezeichnung=browserTask[0].Trim(); 
                 if (bezeichnung.IndexOf("Edge") != -1)
@@ -77,6 +83,7 @@ namespace QRSSB_Launcher
                 var exeName = Process.GetCurrentProcess().MainModule.FileName;
                 ProcessStartInfo startInfo = new ProcessStartInfo(exeName);
                 startInfo.Verb = "runas";
+                startInfo.Arguments = Process.GetCurrentProcess().Id.ToString();
                 Process.Start(startInfo);
                 System.Windows.Application.Current.Shutdown();
             }
@@ -118,7 +125,14 @@ namespace QRSSB_Launcher
                     DownloadUrl = DownloadUrl.Replace(";", "");//Zu ladende Datei
 
                     sendOnlineMsg(InitialsplittedURL[2]);//check whether the device is online, domain URL
-                    checkforQRSSBUpdate(version, initialPath); //check for update // local version, online config URL
+                    try
+                    {
+                        checkforQRSSBUpdate(version, initialPath); //check for update // local version, online config URL
+                    }
+                    catch (WebException)//online config not reachable
+                    {
+                        Taskmsg.Text="Ready to start.";
+                    }
                 }
             }
            }
@@ -168,7 +182,7 @@ namespace QRSSB_Launcher
                 client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(Completed);
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
 
-                Uri URL = urlAddress.StartsWith("http://", StringComparison.OrdinalIgnoreCase)? new Uri(urlAddress): new Uri("http://" + urlAddress);
+                Uri URL = urlAddress.Contains("://")? new Uri(urlAddress): new Uri("https://" + urlAddress);
 
                 try
                 {
@@ -267,8 +281,8 @@ namespace QRSSB_Launcher
             {
                 string newVersion = "";
                 string[] Vstring = version.Split('.');
-                UInt16[] qrssbVersions = new ushort[2];
-                qrssbVersions[0] = UInt16.Parse(Regex.Match(Vstring[3], @"\d+").Value);//for version number 2021.07.01.1 ^this value
+                Version[] qrssbVersions = new Version[2];
+                qrssbVersions[0] = new Version(string.Join(".", Vstring.Select(v => Regex.Match(v, @"\d+").Value)));//whole version number 2021.07.01.1
                 WebClient client = new WebClient();
                 Stream stream = client.OpenRead(confUrl.Replace("\"", ""));//for old version 
                 using (StreamReader reader = new StreamReader(stream))
@@ -283,7 +297,7 @@ namespace QRSSB_Launcher
                             newVersion = OnlineVersionText[1].Trim();
                             newVersion = newVersion.Replace(";", "");//for version1 = "2021.05.29.9";
                             Vstring = newVersion.Split('.');
-                            qrssbVersions[1]= UInt16.Parse(Regex.Match(Vstring[3], @"\d+").Value);//for version number 2021.07.01.1 ^this value
+                            qrssbVersions[1]= new Version(string.Join(".", Vstring.Select(v => Regex.Match(v, @"\d+").Value)));//whole version number 2021.07.01.1
                             break;//stop read file after this
                         }
                     }
@@ -377,7 +391,6 @@ namespace QRSSB_Launcher
         /// </summary>
         private void start(object sender, RoutedEventArgs e)
         {
-            string URL = "";
             String[] browserTask= new string[2];
 
             var process = System.Diagnostics.Process.GetCurrentProcess();
