@@ -61,15 +61,7 @@ namespace QRSSB_Launcher
                 string bezeichnung=browserTask[0].Trim(); 
                 if (bezeichnung.IndexOf("Edge") != -1)
                 {
-                    if (URL.IndexOf("http") != -1)
-                    {
-                        Process.Start("explorer.exe", URL);
-                    }
-                    else
-                    {
-                        Process.Start("explorer.exe", URL);//saved file:// URL
-                    }
-                   
+                    Process.Start("explorer.exe", URL);//saved http:// or file:// URL
                 }
                 else
                 {
