@@ -52,9 +52,7 @@ namespace COM
             if (connection == null)
             {
                 connection = sock;
-                var ports = SerialPort.GetPortNames();
-                string str = string.Join(",", ports);
-                connection.Send(str);
+                connection.Send(string.Join(",", SerialPort.GetPortNames()));
             }
         }
 
@@ -75,14 +73,13 @@ namespace COM
                 if (serialPort != null && serialPort.IsOpen)
                 {
                     serialPort.Close();
-                    serialPort = null;
                     serialPort = new SerialPort(words[0]);
                 }
                 else
                 {
                     serialPort = new SerialPort(words[0]);
                 }
-                    serialPort.Open();
+                serialPort.Open();
             }
 
             if (words[2] == "on")
