@@ -57,7 +57,7 @@ namespace QRSSB_Launcher
                     System.Windows.Application.Current.Shutdown();
                     return;
                 }
-                string URL = browserTask[1].Trim();
+                URL = browserTask[1].Trim();
                 string bezeichnung=browserTask[0].Trim(); 
                 if (bezeichnung.IndexOf("Edge") != -1)
                 {
@@ -174,12 +174,12 @@ namespace QRSSB_Launcher
                 client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(Completed);
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
 
-                Uri URL = urlAddress.Contains("://")? new Uri(urlAddress): new Uri("https://" + urlAddress);
+                Uri downloadUri = urlAddress.Contains("://")? new Uri(urlAddress): new Uri("https://" + urlAddress);
 
                 try
                 {
                     Taskmsg.Text="Downloading File";
-                    client.DownloadFileAsync(URL, location);
+                    client.DownloadFileAsync(downloadUri, location);
                 }
                 catch (Exception ex)
                 {
@@ -425,7 +425,7 @@ namespace QRSSB_Launcher
             else
             {
                 Process.Start(bezeichnung, URL);//Start Browser with URL
-                browserTask[1] = ""+URL;//not in use for comunication mit client
+                browserTask[1] = URL;//not in use for comunication mit client
             }
             
             File.WriteAllLines("task.tsk", browserTask);
