@@ -167,7 +167,7 @@ namespace QRSSB_Launcher
             return online;
         }
 
-        private void DownloadFile(String urlAddress, String location)/////1.) Downloading
+        private void DownloadFile(String urlAddress, String location)
         {
             using (WebClient client = new System.Net.WebClient())// Client init and url manipulation
             {
@@ -225,7 +225,6 @@ namespace QRSSB_Launcher
         /// <summary>
         /// Extract the downloaded zip file to path dir
         /// </summary>
-        /// 2.) unpackig
         private void ExtractToDirectory()
         {
             using (FileStream fs = new FileStream(path + "\\qrssb.zip", FileMode.Open))
@@ -378,8 +377,7 @@ namespace QRSSB_Launcher
         }
 
         /// <summary>
-        /// Save Task and start. 
-        /// 4.) start Browser with Qrssb
+        /// Save Task and start Browser with Qrssb
         /// </summary>
         private void start(object sender, RoutedEventArgs e)
         {
